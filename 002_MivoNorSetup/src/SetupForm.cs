@@ -344,7 +344,6 @@ internal sealed class SetupForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choose the installation folder for " + SelectedChoice.Name,
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
             SelectedPath = Directory.Exists(_directory.Text)
                 ? _directory.Text
@@ -468,8 +467,8 @@ internal sealed class SetupForm : Form
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength;
 
-        await using var input = await response.Content.ReadAsStreamAsync();
-        await using (var output = new FileStream(installerPath, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
+        using var input = await response.Content.ReadAsStreamAsync();
+        using (var output = new FileStream(installerPath, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
         {
             var buffer = new byte[131072];
             long received = 0;

@@ -109,7 +109,7 @@ internal sealed class FrontDeskForm : Form
 			Margin = new Padding(0, 8, 0, 8),
 			BackColor = Color.Transparent
 		};
-		_search.PlaceholderText = "Search clients by computer, username, IP, state...";
+		_search.AccessibleDescription = "Search clients by computer, username, IP, state...";
 		_search.Dock = DockStyle.Fill;
 		_search.Font = new Font("Segoe UI", 10f);
 		StyleInput(_search);

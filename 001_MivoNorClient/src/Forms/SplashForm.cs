@@ -265,7 +265,7 @@ public sealed class SplashForm : Form
     /// <summary>
     /// Logical pixels are defined at 96 DPI, so at 144 DPI (150%) ScalePx(48) gives 72.
     /// </summary>
-    private float ScaleF(float logicalPixels) => logicalPixels * DeviceDpi / 96.0f;
+    private float ScaleF(float logicalPixels) { using var g = CreateGraphics(); return logicalPixels * g.DpiX / 96.0f; }
 
     public static void ShowBrief(int ms = 1200)
     {

@@ -23,10 +23,10 @@ Font _fontNormal=new("Segoe UI",9F,FontStyle.Regular,GraphicsUnit.Point),_fontSm
 [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hWnd,out uint processId);
 
 /// <summary>
-/// Falls back to a scale of 1 while DeviceDpi is not yet known. At 144 DPI the scale is 1.5, so
+/// Falls back to a scale of 1 while the DPI is not known. At 144 DPI the scale is 1.5, so
 /// S(78) gives 117.
 /// </summary>
-float DpiScale=>DeviceDpi<=0?1F:DeviceDpi/DesignDpi;
+float DpiScale{get{using var g=CreateGraphics();return g.DpiX<=0?1F:g.DpiX/DesignDpi;}}
 /// <summary>
 /// Never returns less than 1 pixel, so small offsets such as S(1F) stay visible at any scale.
 /// </summary>
@@ -96,7 +96,7 @@ void WireDrag(Control control){control.MouseDown+=MainMouseDown;control.MouseMov
 void MainMouseDown(object? sender,MouseEventArgs e){if(!Movable||e.Button!=MouseButtons.Left)return;Point screen=(sender as Control??this).PointToScreen(e.Location);_dragStart=new Point(screen.X-Location.X,screen.Y-Location.Y);_dragging=true;}
 private int AutoDPI(int value = 1)
 {
-    return (int)(value * DeviceDpi / 96f);
+    return (int)(value * DpiScale);
 }
 void MainMouseMove(object? sender,MouseEventArgs e){if(!_dragging||!Movable)return;Point p=Cursor.Position;Location=new Point(p.X-_dragStart.X,p.Y-_dragStart.Y);}
 void MainMouseUp(object? sender,MouseEventArgs e){if(e.Button==MouseButtons.Left)_dragging=false;}
@@ -233,7 +233,7 @@ protected override void WndProc(ref Message m){if(m.Msg==WM_HOTKEY){int id=m.WPa
 /// Ctrl+H and Ctrl+L are also handled here while the form has focus. Without this, a failed global
 /// registration would leave the keys dead inside the window too.
 /// </summary>
-protected override bool ProcessCmdKey(ref Message msg,Keys keyData){Keys key=keyData&Keys.KeyCode;Keys modifiers=keyData&Keys.Modifiers;if(modifiers==Keys.Control&&key==Keys.H){RestoreFromMiniTimer();return true;}if(modifiers==Keys.Control&&key==Keys.L){LogOffRequested?.Invoke();return true;}return base.ProcessCmdKey(ref msg,keyData);}protected override void OnDpiChanged(DpiChangedEventArgs e){Point location=Location;base.OnDpiChanged(e);float factor=e.DeviceDpiNew/DesignDpi;_fontNormal.Dispose();_fontSmall.Dispose();_fontUser.Dispose();_fontButton.Dispose();_fontTimeLarge.Dispose();_fontTimeMedium.Dispose();_fontMini.Dispose();_fontNormal=new Font("Segoe UI",9F*factor,FontStyle.Regular,GraphicsUnit.Point);_fontSmall=new Font("Segoe UI",8.5F*factor,FontStyle.Regular,GraphicsUnit.Point);_fontUser=new Font("Segoe UI Semibold",9.5F*factor,FontStyle.Bold,GraphicsUnit.Point);_fontButton=new Font("Segoe UI",9.5F*factor,FontStyle.Bold,GraphicsUnit.Point);_fontTimeLarge=new Font("Segoe UI",21F*factor,FontStyle.Bold,GraphicsUnit.Point);_fontTimeMedium=new Font("Segoe UI",14F*factor,FontStyle.Bold,GraphicsUnit.Point);_fontMini=new Font("Segoe UI Semibold",10F*factor,FontStyle.Bold,GraphicsUnit.Point);Font=_fontNormal;_user.Font=_fontUser;_timeCaption.Font=_fontSmall;_rates.Font=_fontSmall;_time.Font=IsBarMode?_fontTimeMedium:_fontTimeLarge;_miniTime.Font=_fontMini;ConfigureButtons();ApplyCurrentLayout();Location=location;_miniForm.ClientSize=DS(MiniSize,MiniSize);ApplyMiniRegion();if(_miniForm.Visible){KeepMiniOnScreen();MakeMiniAlwaysTopMost();}UpdateMiniText();}
+protected override bool ProcessCmdKey(ref Message msg,Keys keyData){Keys key=keyData&Keys.KeyCode;Keys modifiers=keyData&Keys.Modifiers;if(modifiers==Keys.Control&&key==Keys.H){RestoreFromMiniTimer();return true;}if(modifiers==Keys.Control&&key==Keys.L){LogOffRequested?.Invoke();return true;}return base.ProcessCmdKey(ref msg,keyData);}
 /// <summary>
 /// Stays below the server console if the console is still foreground when this window activates.
 /// </summary>
