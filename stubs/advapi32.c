@@ -27,7 +27,7 @@ static void *read_controls(void *unused)
     return NULL;
 }
 
-int StartServiceCtrlDispatcherW(service_table_entry *table)
+int StartServiceCtrlDispatcher(service_table_entry *table)
 {
     pthread_t reader;
     pthread_create(&reader, NULL, read_controls, NULL);
@@ -36,7 +36,7 @@ int StartServiceCtrlDispatcherW(service_table_entry *table)
     return 1;
 }
 
-void *RegisterServiceCtrlHandlerExW(const void *name, handler_ex_fn h, void *context)
+void *RegisterServiceCtrlHandlerEx(const void *name, handler_ex_fn h, void *context)
 {
     handler = h;
     handler_context = context;

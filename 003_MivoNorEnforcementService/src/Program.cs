@@ -45,7 +45,7 @@ internal static class Program
         if (handle == IntPtr.Zero) return;
         // State 2 is start-pending with a three-second wait hint. It is reported before the host
         // is constructed so the control manager does not time out the start.
-        SetStatus(handle, 2, 0, 3000);
+        SetStatus(handle, 2, 0, 0);
         // State 4 is running, and ControlsAccepted 1 lets stop requests arrive. Run blocks until a
         // stop is requested, and only then is state 1 (stopped) reported.
         try { _host = new ServiceHost(); SetStatus(handle, 4, 1, 0); _host.Run(); SetStatus(handle, 1, 0, 0); }
