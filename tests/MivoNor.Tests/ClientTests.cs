@@ -164,6 +164,8 @@ public sealed class ClientTests : IDisposable
         Button("_addTicket").Click();
         Ui.PumpUntil(() => Got("TICKET||T1||pw"));
         Assert.True(dialogs.Saw("Enter both ticket username and password."));
+        int before = _timer.SecondsLeft;
+        SendAndWait("ADDTIME||TRUE||30", () => _timer.SecondsLeft > before + 1700);
     }
 
     [Fact]

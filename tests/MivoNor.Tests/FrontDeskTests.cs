@@ -42,6 +42,14 @@ public sealed class FrontDeskTests : IDisposable
         Thread.Sleep(100);
     }
 
+    /// <summary>A SNAPSHOT request as FrontDesk sends it; returns the decrypted answer.</summary>
+    private string Snapshot(string token)
+    {
+        using var tcp = new TcpClient("127.0.0.1", _server.Port) { ReceiveTimeout = 5000 };
+        new StreamWriter(tcp.GetStream()) { AutoFlush = true }.WriteLine("FD62:" + Codec.Encrypt($"{{\"Action\":\"SNAPSHOT\",\"AuthToken\":\"{token}\"}}"));
+        return Codec.Decrypt(new StreamReader(tcp.GetStream()).ReadLine()![5..]);
+    }
+
     private string Text(string field) => Ui.Field<Control>(_form, field).Text;
 
     private ListView Rows => Ui.Field<ListView>(_form, "_clients");
@@ -70,10 +78,16 @@ public sealed class FrontDeskTests : IDisposable
     }
 
     [Fact]
-    public void Sign_in_shows_a_refusal_then_signs_in()
+    public void Sign_in_shows_a_refusal_then_signs_in_and_closing_signs_out()
     {
         var shown = SignIn("wrong", "s3cret");
         Assert.Contains("The username or password is not correct.", shown);
+        string token = Ui.Field<string>(_form, "_authToken");
+        Assert.Contains("In use", Snapshot(token));
+        _form.Close();
+        Ui.PumpUntil(() => Snapshot(token).Contains("Sign in"));
+        // Lets the closing handler, which xunit waits for, finish on this thread.
+        Ui.Pump(500);
     }
 
     [Fact]
