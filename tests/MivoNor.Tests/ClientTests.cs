@@ -63,9 +63,7 @@ public sealed class ClientTests : IDisposable
 
     private string TimeText => Ui.Field<Label>(_timer, "_time").Text;
 
-    private DpiButtonClick Button(string name) => new(Ui.Field<Button>(_timer, name));
-
-    private readonly record struct DpiButtonClick(Button Button) { public void Click() => Button.PerformClick(); }
+    private Button Button(string name) => Ui.Field<Button>(_timer, name);
 
     [Fact]
     public void Start_connects_and_reports_status()
@@ -105,7 +103,7 @@ public sealed class ClientTests : IDisposable
     public void Log_off_ends_the_session_and_new_time_shows_the_timer_again()
     {
         SendAndWait("SETTIME||600", () => _timer.SecondsLeft > 590);
-        Button("_logoff").Click();
+        Button("_logoff").PerformClick();
         Ui.PumpUntil(() => Got("LOGOFF"));
         Assert.False(_timer.Visible);
         Assert.Equal(0, _timer.SecondsLeft);
@@ -126,14 +124,14 @@ public sealed class ClientTests : IDisposable
     public void Pause_button_and_server_commands_pause_and_resume_as_permitted()
     {
         SendAndWait("SETTIME||600", () => _timer.SecondsLeft > 590);
-        Button("_pause").Click();
+        Button("_pause").PerformClick();
         Ui.PumpUntil(() => Got(Status(_timer.SecondsLeft, true)));
         SendAndWait("UNPAUSE", () => !_timer.Paused);
         SendAndWait("ALLOWPAUSE||FALSE", () => !_timer.AllowPause);
-        Button("_pause").Click();
+        Button("_pause").PerformClick();
         Assert.False(_timer.Paused);
         SendAndWait("ALLOWPAUSE||TRUE||NOUNPAUSE||TRUE||PAUSE", () => _timer.Paused);
-        Button("_pause").Click();
+        Button("_pause").PerformClick();
         Assert.True(_timer.Paused);
     }
 
@@ -149,7 +147,7 @@ public sealed class ClientTests : IDisposable
     public void Add_ticket_asks_for_both_fields_and_sends_the_ticket()
     {
         SendAndWait("ALLOWTIME||TRUE||SETTIME||30", () => _timer.SecondsLeft == 30);
-        Assert.False(Button("_addTicket").Button.Enabled);
+        Assert.False(Button("_addTicket").Enabled);
         SendAndWait("SETTIME||600", () => _timer.SecondsLeft > 590);
         using var dialogs = Ui.WatchDialogs(form =>
         {
@@ -161,7 +159,7 @@ public sealed class ClientTests : IDisposable
             boxes[1].Text = "pw";
             add.PerformClick();
         });
-        Button("_addTicket").Click();
+        Button("_addTicket").PerformClick();
         Ui.PumpUntil(() => Got("TICKET||T1||pw"));
         Assert.True(dialogs.Saw("Enter both ticket username and password."));
         int before = _timer.SecondsLeft;
@@ -171,7 +169,7 @@ public sealed class ClientTests : IDisposable
     [Fact]
     public void Hide_and_restore_through_button_server_and_keys()
     {
-        Button("_hide").Click();
+        Button("_hide").PerformClick();
         Assert.False(_timer.Visible);
         Assert.True(Ui.Field<Form>(_timer, "_miniForm").Visible);
         SendAndWait("SHOW", () => _timer.Visible);
@@ -187,20 +185,20 @@ public sealed class ClientTests : IDisposable
         SendAndWait("SKIN||TRUE||TOPBARMOV||FALSE", () => _timer.IsBarMode && !_timer.Movable);
         Assert.Equal(122, _timer.ClientSize.Height);
         SendAndWait("PRINTER||TRUE||VALIDATED||alice", () => _timer.UserName == "alice");
-        Assert.True(Button("_print").Button.Visible);
+        Assert.True(Button("_print").Visible);
         SendAndWait("SERVERIP||127.0.0.2||PORT||1234", () => _config.ServerPort == "1234");
         var saved = AppConfig.Load();
         Assert.Equal(("127.0.0.2", "1234", true, false), (saved.ServerIp, saved.ServerPort, saved.SkinMode, saved.TopBarMovable));
         SendAndWait("SKIN||FALSE||SHOWADMIN||TRUE", () => _timer.IsAdmin && !_timer.IsBarMode);
-        Assert.True(Button("_options").Button.Visible);
+        Assert.True(Button("_options").Visible);
     }
 
     [Fact]
     public void Shut_timer_turns_pause_into_end_now_which_closes_the_client()
     {
-        SendAndWait("VALIDATED||SHUTTIMER", () => Button("_pause").Button.Text == "End Now");
+        SendAndWait("VALIDATED||SHUTTIMER", () => Button("_pause").Text == "End Now");
         using var dialogs = Ui.WatchDialogs(form => { form.DialogResult = DialogResult.Yes; form.Close(); });
-        Button("_pause").Click();
+        Button("_pause").PerformClick();
         Assert.True(dialogs.Saw("End ShutTimer"));
         Ui.PumpUntil(() => _timer.IsDisposed);
     }
