@@ -46,9 +46,9 @@ internal static class Program
         // State 2 is start-pending with a three-second wait hint. It is reported before the host
         // is constructed so the control manager does not time out the start.
         SetStatus(handle, 2, 0, 0);
-        // State 4 is running, and ControlsAccepted 1 lets stop requests arrive. Run blocks until a
-        // stop is requested, and only then is state 1 (stopped) reported.
-        try { _host = new ServiceHost(); SetStatus(handle, 4, 1, 0); _host.Run(); SetStatus(handle, 1, 0, 0); }
+        // State 4 is running, and ControlsAccepted 5 (1 | 4) lets stop and shutdown requests
+        // arrive. Run blocks until a stop is requested, and only then is state 1 (stopped) reported.
+        try { _host = new ServiceHost(); SetStatus(handle, 4, 5, 0); _host.Run(); SetStatus(handle, 1, 0, 0); }
         catch (Exception ex) { ServiceHost.LogServiceError("ServiceMain", ex); SetStatus(handle, 1, 0, 1); }
     }
 
@@ -171,9 +171,10 @@ internal static class Program
                 // the current index.
                 if (currentIndex != state.InterfaceIndex) File.WriteAllText(StatePath, JsonSerializer.Serialize(new GateState(_interfaceId, (uint)currentIndex)));
             }
-            catch
+            catch (Exception ex)
             {
-                // Best effort.
+                // Best effort, but logged.
+                LogServiceError("Restore gate", ex);
             }
         }
 
@@ -222,7 +223,8 @@ internal static class Program
                         {
                             // Error replies carry the current gate status so the client can tell
                             // whether enforcement is still active.
-                            var error = new PipeResponse(false, $"Enforcement service IPC failure ({ex.GetType().Name}): {ex.Message}", _gate.IsActive, _gate.SourceInterfaceIndex, ActiveLeases(), _interfaceId);
+                            PipeResponse error;
+                            lock (_sync) error = new PipeResponse(false, $"Enforcement service IPC failure ({ex.GetType().Name}): {ex.Message}", _gate.IsActive, _gate.SourceInterfaceIndex, ActiveLeases(), _interfaceId);
                             await writer.WriteLineAsync(JsonSerializer.Serialize(error)).ConfigureAwait(false);
                             await writer.FlushAsync().ConfigureAwait(false);
                         }

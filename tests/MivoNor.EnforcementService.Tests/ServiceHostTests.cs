@@ -132,7 +132,7 @@ public sealed class ServiceHostTests : IDisposable
             RedirectStandardOutput = true
         })!;
         Assert.Equal("service status: start pending (accepts 0, exit code 0)", service.StandardOutput.ReadLine());
-        Assert.Equal("service status: running (accepts 1, exit code 0)", service.StandardOutput.ReadLine());
+        Assert.Equal("service status: running (accepts 5, exit code 0)", service.StandardOutput.ReadLine());
         // Run restores the gate after it reports running.
         Thread.Sleep(1000);
         service.StandardInput.WriteLine("stop");
