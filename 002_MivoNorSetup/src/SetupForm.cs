@@ -294,11 +294,13 @@ internal sealed class SetupForm : Form
         Shown += delegate
         {
             // Shrinks the window to the monitor's working area minus a margin, but never below 480
-            // pixels. The minimum size is lowered to match, so it never exceeds the chosen size.
+            // pixels. The old minimum size is cleared first so it cannot hold the window larger,
+            // then lowered to match, so it never exceeds the chosen size.
             var availableArea = Screen.FromControl(this).WorkingArea;
             var maxWidth = availableArea.Width - Auto(32);
             var maxHeight = availableArea.Height - Auto(32);
             
+            MinimumSize = Size.Empty;
             Size = new Size(
                 Math.Min(Auto(830), Math.Max(480, maxWidth)),
                 Math.Min(Auto(900), Math.Max(480, maxHeight)));
@@ -413,12 +415,20 @@ internal sealed class SetupForm : Form
             if (shouldLaunch && result == DialogResult.Yes)
             {
                 // The program is started through the shell from its own folder, so relative paths
-                // inside it resolve against the install location.
-                Process.Start(new ProcessStartInfo(Path.Combine(installDirectory, choice.Executable))
+                // inside it resolve against the install location. A failed start leaves the
+                // installation complete.
+                try
                 {
-                    WorkingDirectory = installDirectory,
-                    UseShellExecute = true
-                });
+                    Process.Start(new ProcessStartInfo(Path.Combine(installDirectory, choice.Executable))
+                    {
+                        WorkingDirectory = installDirectory,
+                        UseShellExecute = true
+                    });
+                }
+                catch (Exception exception)
+                {
+                    MessageBox.Show(this, "Could not start " + choice.Name + ":\r\n\r\n" + exception.Message, "MivoNor Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
             }
 
             installationCompleted = true;
@@ -454,57 +464,63 @@ internal sealed class SetupForm : Form
         }
 
         // Only reached when no 9.x desktop runtime is listed; the temp folder keeps the downloaded
-        // installer apart from other runs and is deleted after the installer exits, whatever its
-        // result.
+        // installer apart from other runs and is deleted once the download or the installer ends,
+        // whatever the result.
         var installerDirectory = Directory.CreateTempSubdirectory("MivoNor-");
         var installerPath = Path.Combine(installerDirectory.FullName, "MivoNor-WindowsDesktopRuntime-9-x64.exe");
-        progress.Report((0, ".NET 9 Desktop Runtime is missing. Downloading it from Microsoft…"));
-
-        using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        using var response = await client.GetAsync(
-            "https://aka.ms/dotnet/9.0/windowsdesktop-runtime-win-x64.exe",
-            HttpCompletionOption.ResponseHeadersRead);
-        response.EnsureSuccessStatusCode();
-        var total = response.Content.Headers.ContentLength;
-
-        using var input = await response.Content.ReadAsStreamAsync();
-        using (var output = new FileStream(installerPath, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
+        try
         {
-            var buffer = new byte[131072];
-            long received = 0;
-            int read;
-            while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length))) > 0)
+            progress.Report((0, ".NET 9 Desktop Runtime is missing. Downloading it from Microsoft…"));
+
+            using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+            using var response = await client.GetAsync(
+                "https://aka.ms/dotnet/9.0/windowsdesktop-runtime-win-x64.exe",
+                HttpCompletionOption.ResponseHeadersRead);
+            response.EnsureSuccessStatusCode();
+            var total = response.Content.Headers.ContentLength;
+
+            using var input = await response.Content.ReadAsStreamAsync();
+            using (var output = new FileStream(installerPath, FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
             {
-                await output.WriteAsync(buffer.AsMemory(0, read));
-                received += read;
-                // ContentLength may be missing or zero, in which case the bar stays at 0 while the
-                // download runs. For example, 65,536,000 of 131,072,000 bytes gives 50.
-                var percent = total is > 0 ? (int)Math.Clamp(received * 100 / total.Value, 0, 100) : 0;
-                progress.Report((percent, $"Downloading .NET 9 Desktop Runtime… {percent}%"));
+                var buffer = new byte[131072];
+                long received = 0;
+                int read;
+                while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length))) > 0)
+                {
+                    await output.WriteAsync(buffer.AsMemory(0, read));
+                    received += read;
+                    // ContentLength may be missing or zero, in which case the bar stays at 0 while the
+                    // download runs. For example, 65,536,000 of 131,072,000 bytes gives 50.
+                    var percent = total is > 0 ? (int)Math.Clamp(received * 100 / total.Value, 0, 100) : 0;
+                    progress.Report((percent, $"Downloading .NET 9 Desktop Runtime… {percent}%"));
+                }
+            }
+
+            progress.Report((0, "Installing .NET 9 Desktop Runtime…"));
+            // The runtime installer needs elevation, so it is started through the shell with the runas
+            // verb; a declined prompt surfaces as an exception caught by InstallSelectedAsync.
+            using var process = Process.Start(new ProcessStartInfo
+            {
+                FileName = installerPath,
+                Arguments = "/install /quiet /norestart",
+                UseShellExecute = true,
+                Verb = "runas",
+                WindowStyle = ProcessWindowStyle.Hidden
+            }) ?? throw new InvalidOperationException("Could not start the Microsoft .NET Desktop Runtime installer.");
+
+            await process.WaitForExitAsync();
+
+            // 3010 means success with a reboot required.
+            if (process.ExitCode != 0 && process.ExitCode != 3010)
+            {
+                throw new InvalidOperationException($"The .NET Desktop Runtime installer returned error {process.ExitCode}.");
             }
         }
-
-        progress.Report((0, "Installing .NET 9 Desktop Runtime…"));
-        // The runtime installer needs elevation, so it is started through the shell with the runas
-        // verb; a declined prompt surfaces as an exception caught by InstallSelectedAsync.
-        using var process = Process.Start(new ProcessStartInfo
+        finally
         {
-            FileName = installerPath,
-            Arguments = "/install /quiet /norestart",
-            UseShellExecute = true,
-            Verb = "runas",
-            WindowStyle = ProcessWindowStyle.Hidden
-        }) ?? throw new InvalidOperationException("Could not start the Microsoft .NET Desktop Runtime installer.");
-
-        await process.WaitForExitAsync();
-        // Cleanup failure is ignored so that a locked temp file cannot turn a good runtime install
-        // into a reported failure.
-        try { Directory.Delete(installerDirectory.FullName, true); } catch { }
-
-        // 3010 means success with a reboot required.
-        if (process.ExitCode != 0 && process.ExitCode != 3010)
-        {
-            throw new InvalidOperationException($"The .NET Desktop Runtime installer returned error {process.ExitCode}.");
+            // Cleanup failure is ignored so that a locked temp file cannot turn a good runtime
+            // install into a reported failure.
+            try { Directory.Delete(installerDirectory.FullName, true); } catch { }
         }
 
         // The exit code alone is not trusted; the runtime must also show up in dotnet
