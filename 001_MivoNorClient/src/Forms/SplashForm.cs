@@ -37,6 +37,7 @@ public sealed class SplashForm : Form
     private readonly Font _brandFont = new("Segoe UI", 30.0f, FontStyle.Bold, GraphicsUnit.Pixel);
     private readonly Font _versionFont = new("Segoe UI", 10.0f, FontStyle.Regular, GraphicsUnit.Pixel);
     private readonly Font _statusFont = new("Segoe UI", 8.5f, FontStyle.Regular, GraphicsUnit.Pixel);
+    private readonly Font _statusDotFont = new("Segoe UI", 8.0f, FontStyle.Regular, GraphicsUnit.Pixel);
     private readonly Font _creditFont = new("Segoe UI", 7.5f, FontStyle.Regular, GraphicsUnit.Pixel);
 
     public SplashForm()
@@ -119,7 +120,7 @@ public sealed class SplashForm : Form
         _card.Controls.Add(_version);
 
         _statusDot.Text = "●";
-        _statusDot.Font = new Font("Segoe UI", 8.0f, FontStyle.Regular, GraphicsUnit.Pixel);
+        _statusDot.Font = _statusDotFont;
         _statusDot.ForeColor = Gold;
         _statusDot.AutoSize = true;
         _statusDot.BackColor = Color.Transparent;
@@ -302,6 +303,7 @@ public sealed class SplashForm : Form
             _brandFont.Dispose();
             _versionFont.Dispose();
             _statusFont.Dispose();
+            _statusDotFont.Dispose();
             _creditFont.Dispose();
             _brandImage?.Dispose();
         }
