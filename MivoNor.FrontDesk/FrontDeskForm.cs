@@ -205,7 +205,7 @@ internal sealed class FrontDeskForm : Form
 			BackColor = Color.Transparent
 		};
 
-		Button Mk(string text, Action action)
+		Button AddButton(string text, Action action)
 		{
 			Button button = new()
 			{
@@ -223,11 +223,11 @@ internal sealed class FrontDeskForm : Form
 			return button;
 		}
 
-		Mk("Allocate Time", () => Allocate());
-		Mk("Pause Client", () => SendAction("PAUSE"));
-		Mk("Unpause Client", () => SendAction("UNPAUSE"));
-		Mk("Send Message", () => MessageClient());
-		Mk("End Timer", () => SendAction("ENDTIMER"));
+		AddButton("Allocate Time", () => Allocate());
+		AddButton("Pause Client", () => SendAction("PAUSE"));
+		AddButton("Unpause Client", () => SendAction("UNPAUSE"));
+		AddButton("Send Message", () => MessageClient());
+		AddButton("End Timer", () => SendAction("ENDTIMER"));
 
 		Panel spacer = new()
 		{
@@ -235,7 +235,7 @@ internal sealed class FrontDeskForm : Form
 			Width = 250
 		};
 		flow.Controls.Add(spacer);
-		Mk("Refresh Data", () => RefreshAsync());
+		AddButton("Refresh Data", () => RefreshAsync());
 
 		column.Controls.Add(flow);
 		return column;
@@ -439,7 +439,7 @@ internal sealed class FrontDeskForm : Form
 		using StreamReader reader = new(stream, Encoding.ASCII, false, 1024, leaveOpen: true);
 		using StreamWriter writer = new(stream, Encoding.ASCII, 1024, leaveOpen: true) { AutoFlush = true };
 		string encryptedRequest = TcpPrefix + Encrypt(JsonSerializer.Serialize(request, JsonOptions));
-			await writer.WriteLineAsync(encryptedRequest.AsMemory(), timeout.Token);
+		await writer.WriteLineAsync(encryptedRequest.AsMemory(), timeout.Token);
 		string? encryptedLine = await reader.ReadLineAsync(timeout.Token);
 		if (encryptedLine == null || !encryptedLine.StartsWith(TcpPrefix, StringComparison.Ordinal))
 			throw new IOException("The server did not return a valid FrontDesk response. Confirm the server is updated and listening on this port.");

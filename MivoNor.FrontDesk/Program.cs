@@ -5,7 +5,7 @@ static class Program
     [STAThread]
     static void Main()
     {
-        // M4.1: Single-instance enforcement
+        // Single-instance enforcement
         using var mutex = new Mutex(true, "Local\\MivoNor.FrontDesk.6.2", out bool createdNew);
 
         // A second launch exits before any UI setup, so only the first process shows a window.
