@@ -59,7 +59,7 @@ public sealed class SplashForm : Form
         _animationTimer = new System.Windows.Forms.Timer { Interval = 35 };
         _animationTimer.Tick += AnimateProgress;
 
-        // Restarts from 0 and relayouts once the handle exists, when DeviceDpi reflects the actual
+        // Restarts from 0 and relayouts once the handle exists, when the DPI reflects the actual
         // monitor.
         Shown += (_, _) =>
         {

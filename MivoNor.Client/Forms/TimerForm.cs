@@ -14,7 +14,7 @@ const float DesignDpi=96f,FullWidth=400f,FullHeight=170f,BarHeight=122f,BarMinWi
 const int HotKeyRestore=0x0501,HotKeyLogoff=0x0502,WM_HOTKEY=0x0312;const uint MOD_CONTROL=0x0002,SWP_NOSIZE=0x0001,SWP_NOMOVE=0x0002,SWP_NOACTIVATE=0x0010,SWP_SHOWWINDOW=0x0040;
 readonly AppConfig _cfg;readonly System.Windows.Forms.Timer _serverWindowWatch=new(){Interval=750};readonly Label _user=new(),_timeCaption=new(),_time=new(),_rates=new();readonly DpiButton _pause=new(){Text="Pause"},_addTicket=new(){Text="Add Ticket"},_logoff=new(){Text="Log Off"},_hide=new(){Text="Hide"},_options=new(){Text="Options"},_print=new(){Text="Print"};readonly Panel _accent=new(),_body=new();readonly TableLayoutPanel _root=new(),_bodyLayout=new(),_captionStatus=new();readonly Label _connectionDot=new();readonly FlowLayoutPanel _btnRow=new();readonly NotifyIcon _trayIcon=new();readonly ContextMenuStrip _trayMenu=new();readonly ToolStripMenuItem _trayRestore=new("Restore Timer"),_trayLogoff=new("Log Off");readonly Form _miniForm=new();readonly Label _miniTime=new();readonly ToolTip _miniTip=new();
 bool _serverWindowWasForeground;Icon? _clientIcon;bool _miniDragging,_miniMoved;Point _miniDragOffset,_dragStart;bool _dragging,_isAdmin,_allowPrint,_allowTime,_showRates,_hourFormat,_serverConnected;int? _disconnectCountdown;bool _disposed;
-Font _fontNormal=new("Segoe UI",9F,FontStyle.Regular,GraphicsUnit.Point),_fontSmall=new("Segoe UI",8.5F,FontStyle.Regular,GraphicsUnit.Point),_fontUser=new("Segoe UI Semibold",9.5F,FontStyle.Bold,GraphicsUnit.Point),_fontButton=new("Segoe UI",9.5F,FontStyle.Bold,GraphicsUnit.Point),_fontTimeLarge=new("Segoe UI",21F,FontStyle.Bold,GraphicsUnit.Point),_fontTimeMedium=new("Segoe UI",14F,FontStyle.Bold,GraphicsUnit.Point),_fontMini=new("Segoe UI Semibold",10F,FontStyle.Bold,GraphicsUnit.Point);
+Font _fontSmall=new("Segoe UI",8.5F,FontStyle.Regular,GraphicsUnit.Point),_fontUser=new("Segoe UI Semibold",9.5F,FontStyle.Bold,GraphicsUnit.Point),_fontButton=new("Segoe UI",9.5F,FontStyle.Bold,GraphicsUnit.Point),_fontTimeLarge=new("Segoe UI",21F,FontStyle.Bold,GraphicsUnit.Point),_fontTimeMedium=new("Segoe UI",14F,FontStyle.Bold,GraphicsUnit.Point),_fontMini=new("Segoe UI Semibold",10F,FontStyle.Bold,GraphicsUnit.Point);
 
 [DllImport("user32.dll",SetLastError=true)] static extern bool RegisterHotKey(IntPtr hWnd,int id,uint fsModifiers,uint vk);
 [DllImport("user32.dll",SetLastError=true)] static extern bool UnregisterHotKey(IntPtr hWnd,int id);
@@ -155,7 +155,7 @@ void MiniMouseUp(object? sender,MouseEventArgs e){if(e.Button!=MouseButtons.Left
 /// </summary>
 public void HideToMiniTimer(){if(_disposed)return;Point mainLocation=Location;_dragging=false;Hide();int miniSize=_miniForm.Width;int x=mainLocation.X + Math.Max(0,(Width-miniSize)/2);int y=mainLocation.Y + Math.Max(0,(Height-miniSize)/2);_miniForm.Location=new Point(x,y);KeepMiniOnScreen();UpdateMiniText();_miniForm.TopMost=true;_miniForm.Show();_miniForm.BringToFront();MakeMiniAlwaysTopMost();HideRequested?.Invoke();}
 public void RestoreFromMiniTimer(){if(_disposed)return;_miniForm.Hide();if(!Visible)Show();WindowState=FormWindowState.Normal;ShowInTaskbar=false;TopMost=true;BringToFront();Activate();RefreshButtons();UpdateMiniText();}
-public void HideTimerForSessionEnd(){_suppressMini=true;try{_miniForm.Hide();}catch{}Hide();_suppressMini=false;}
+public void HideTimerForSessionEnd(){try{_miniForm.Hide();}catch{}Hide();}
 void MakeMiniAlwaysTopMost(){if(_miniForm.IsDisposed)return;
 if(Visible){_miniForm.Hide();return;}
 if(!_miniForm.IsHandleCreated)return;
@@ -243,11 +243,10 @@ protected override void OnActivated(EventArgs e){base.OnActivated(e);if(Visible&
 /// visibility.
 /// </summary>
 protected override void OnVisibleChanged(EventArgs e){base.OnVisibleChanged(e);if(!Visible)return;_miniForm.Hide();RefreshButtons();PerformLayout();}
-bool _suppressMini;
 /// <summary>
 /// The timer is stopped first so a tick cannot run on disposed windows. The hotkeys are
 /// unregistered while the handle still exists. The tray icon is hidden before it is disposed so no
 /// stale icon stays in the notification area.
 /// </summary>
-protected override void Dispose(bool disposing){if(disposing){_disposed=true;_serverWindowWatch.Stop();_serverWindowWatch.Dispose();_suppressMini=true;UnregisterGlobalHotKeys();try{_miniForm.Hide();_miniForm.Dispose();}catch{}try{_miniTip.Dispose();}catch{}try{_trayIcon.Visible=false;_trayIcon.Dispose();}catch{}try{_clientIcon?.Dispose();}catch{}try{_trayMenu.Dispose();}catch{}_fontNormal.Dispose();_fontSmall.Dispose();_fontUser.Dispose();_fontButton.Dispose();_fontTimeLarge.Dispose();_fontTimeMedium.Dispose();_fontMini.Dispose();}base.Dispose(disposing);}
+protected override void Dispose(bool disposing){if(disposing){_disposed=true;_serverWindowWatch.Stop();_serverWindowWatch.Dispose();UnregisterGlobalHotKeys();try{_miniForm.Hide();_miniForm.Dispose();}catch{}try{_miniTip.Dispose();}catch{}try{_trayIcon.Visible=false;_trayIcon.Dispose();}catch{}try{_clientIcon?.Dispose();}catch{}try{_trayMenu.Dispose();}catch{}_fontSmall.Dispose();_fontUser.Dispose();_fontButton.Dispose();_fontTimeLarge.Dispose();_fontTimeMedium.Dispose();_fontMini.Dispose();}base.Dispose(disposing);}
 }

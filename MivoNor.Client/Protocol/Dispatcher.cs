@@ -426,12 +426,12 @@ public sealed class Dispatcher
                         }
 
                     case "TOPBAR":
-                        // Show/hide the banner strip at the top of the page
+                        // Switch to or from the bar layout
                         TopBar?.Invoke(Bool(ref p, ref i));
                         break;
 
                     case "TOPBARMOV":
-                        // Enable/disable the scrolling text marquee in the top bar
+                        // Whether the timer may be dragged
                         TopBarMov?.Invoke(Bool(ref p, ref i));
                         break;
 
@@ -446,7 +446,7 @@ public sealed class Dispatcher
                         break;
 
                     case "TIMEFORMAT":
-                        // False = minutes only, True = minutes and seconds
+                        // False = minutes and seconds only, True = hours as well
                         TimeFormat?.Invoke(Bool(ref p, ref i));
                         break;
 
@@ -458,9 +458,9 @@ public sealed class Dispatcher
                     case "CHANGENAME":
                         {
                             // COMPUTERNAME||<new>
-                            string ct = Next(ref p, ref i);
-                            ComputerNameCmd?.Invoke(ct);
-                            ChangeName?.Invoke(ct);
+                            string newName = Next(ref p, ref i);
+                            ComputerNameCmd?.Invoke(newName);
+                            ChangeName?.Invoke(newName);
                             break;
                         }
 
