@@ -586,10 +586,9 @@ internal sealed class SetupForm : Form
         // Entries for a choice live under "<Id>/Files/". Entries with an empty Name are directory
         // entries and are skipped, because their folders are created from the file paths.
         var prefix = choice.Id + "/Files/";
-        var normalizedPrefix = prefix.Replace('\\', '/');
         var entries = archive.Entries
             .Select(entry => new { Entry = entry, Name = entry.FullName.Replace('\\', '/') })
-            .Where(item => item.Name.StartsWith(normalizedPrefix, StringComparison.OrdinalIgnoreCase) && item.Entry.Name.Length > 0)
+            .Where(item => item.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && item.Entry.Name.Length > 0)
             .ToArray();
         // An archive without files for this Id is treated as corrupt rather than producing an
         // empty install.
@@ -605,7 +604,7 @@ internal sealed class SetupForm : Form
         var buffer = new byte[128 * 1024];
         foreach (var item in entries)
         {
-            var relativePath = item.Name[normalizedPrefix.Length..].Replace('/', Path.DirectorySeparatorChar);
+            var relativePath = item.Name[prefix.Length..].Replace('/', Path.DirectorySeparatorChar);
             var destinationPath = Path.GetFullPath(Path.Combine(installDirectory, relativePath));
             // Every resolved target must stay inside the install folder; a "..\" or rooted entry
             // name aborts the whole install. A trailing separator is appended so that a sibling
